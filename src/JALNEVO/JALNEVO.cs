@@ -225,10 +225,10 @@ namespace JALNEVO
                             Directory.CreateDirectory(JALNEVO.XMLVstup);
                             JALNEVO.TestTisk(" Vytvoření vstupního adresáře.");
                         }
-                        // Directory paths get a trailing backslash so that file names can be
+                        // Directory paths get a trailing separator so that file names can be
                         // appended directly; the single-file variables are cleared and refilled
                         // per file inside the loop.
-                        JALNEVO.XMLVstupD = Conversions.ToString(Operators.AddObject((object)JALNEVO.XMLVstup, Interaction.IIf(!JALNEVO.XMLVstup.EndsWith("\\"), (object)"\\", (object)"")));
+                        JALNEVO.XMLVstupD = Conversions.ToString(Operators.AddObject((object)JALNEVO.XMLVstup, Interaction.IIf(!JALNEVO.XMLVstup.EndsWith(Path.DirectorySeparatorChar.ToString()), (object)Path.DirectorySeparatorChar.ToString(), (object)"")));
                         JALNEVO.XMLVstup = "";
                         if (!Directory.Exists(JALNEVO.UloXml))
                         {
@@ -236,7 +236,7 @@ namespace JALNEVO
                             Directory.CreateDirectory(JALNEVO.UloXml);
                             JALNEVO.TestTisk(" Vytvoření výstupního adresáře.");
                         }
-                        JALNEVO.UloXmlD = Conversions.ToString(Operators.AddObject((object)JALNEVO.UloXml, Interaction.IIf(!JALNEVO.UloXml.EndsWith("\\"), (object)"\\", (object)"")));
+                        JALNEVO.UloXmlD = Conversions.ToString(Operators.AddObject((object)JALNEVO.UloXml, Interaction.IIf(!JALNEVO.UloXml.EndsWith(Path.DirectorySeparatorChar.ToString()), (object)Path.DirectorySeparatorChar.ToString(), (object)"")));
                         JALNEVO.UloXml = "";
                         if (!string.IsNullOrEmpty(JALNEVO.UloZprava))
                         {
@@ -246,7 +246,7 @@ namespace JALNEVO
                                 Directory.CreateDirectory(JALNEVO.UloZprava);
                                 JALNEVO.TestTisk(" Vytvoření adresáře pro kopie zpráv.");
                             }
-                            JALNEVO.UloZpravaD = Conversions.ToString(Operators.AddObject((object)JALNEVO.UloZprava, Interaction.IIf(!JALNEVO.UloZprava.EndsWith("\\"), (object)"\\", (object)"")));
+                            JALNEVO.UloZpravaD = Conversions.ToString(Operators.AddObject((object)JALNEVO.UloZprava, Interaction.IIf(!JALNEVO.UloZprava.EndsWith(Path.DirectorySeparatorChar.ToString()), (object)Path.DirectorySeparatorChar.ToString(), (object)"")));
                             JALNEVO.UloZprava = "";
                         }
                     }
@@ -446,6 +446,7 @@ namespace JALNEVO
             Stream responseStream = response.GetResponseStream();
             StreamReader streamReader1 = new StreamReader(responseStream);
             string str2 = streamReader1.ReadToEnd();
+            response.Close();
             JALNEVO.TestTisk(" Odpověď.");
             JALNEVO.TestTisk(" Uložení odpovědi.");
             JALNEVO.Vystup(ref JALNEVO.UloXml, ref str2);

@@ -20,6 +20,7 @@ namespace JALNEVO.Tests
         public static readonly string Sample = Path.Combine(Root, "example", "vstup.xml");
         public const string CertPassword = "eet";
         public const string Plain = "CZ00000019|273|/5546/RO24|0/6460/ZQ42|2016-09-19T19:06:37+01:00|34113.00";
+        public const string Fik = "<eet:Potvrzeni fik=\"[0-9a-f]{8}(-[0-9a-f]{4}){3}-[0-9a-f]{12}-[0-9a-f]{2}\"/>";
 
         private static string FindRoot()
         {
@@ -58,6 +59,18 @@ namespace JALNEVO.Tests
                 process.Kill();
                 Assert.Fail("JALNEVO.exe did not end");
             }
+        }
+
+        public static string Read(string folder, string name)
+        {
+            return File.ReadAllText(Path.Combine(folder, name));
+        }
+
+        public static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 600 && !condition(); i++)
+                Thread.Sleep(100);
+            Assert.True(condition());
         }
 
         /// <summary>The sample input with the sale date of Plain filled in.</summary>
