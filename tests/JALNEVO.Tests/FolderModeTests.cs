@@ -14,9 +14,13 @@ namespace JALNEVO.Tests
             _eet = eet;
         }
 
-        /// <summary>Runs folder mode until the output files exist, then removes auto.mat.</summary>
-        private static void RunFolders(string folder, string url, params string[] names)
+        /// <summary>Runs folder mode on the inputs until their output files exist, then removes auto.mat.</summary>
+        private static string RunFolders(string url, params string[] names)
         {
+            string folder = Jalnevo.NewFolder();
+            Directory.CreateDirectory(Path.Combine(folder, "in"));
+            foreach (string name in names)
+                Jalnevo.Input(Path.Combine(folder, "in"), name);
             File.WriteAllText(Path.Combine(folder, "auto.mat"), "");
             using (Process process = Jalnevo.Start(folder, "-", Jalnevo.Cert, Jalnevo.CertPassword, "in", "out", url, "copy"))
             {
@@ -25,36 +29,27 @@ namespace JALNEVO.Tests
                 File.Delete(Path.Combine(folder, "auto.mat"));
                 Jalnevo.Finish(process);
             }
+            return folder;
         }
 
         [Fact]
         public void EachInputIsSentAnsweredAndDeleted()
         {
-            string folder = Jalnevo.NewFolder();
-            string input = Path.Combine(folder, "in");
-            Directory.CreateDirectory(input);
-            Jalnevo.Input(input, "a.xml");
-            Jalnevo.Input(input, "b.xml");
-            Jalnevo.Input(input, "c.xml");
-            RunFolders(folder, _eet.Url(), "a.xml", "b.xml", "c.xml");
+            string folder = RunFolders(_eet.Url(), "a.xml", "b.xml", "c.xml");
             foreach (string name in new[] { "a.xml", "b.xml", "c.xml" })
             {
                 Assert.Matches(Jalnevo.Fik, Jalnevo.Read(Path.Combine(folder, "out"), name));
                 Assert.Contains("<wsse:Security", Jalnevo.Read(Path.Combine(folder, "copy"), name));
             }
-            Assert.Empty(Directory.GetFiles(input));
+            Assert.Empty(Directory.GetFiles(Path.Combine(folder, "in")));
         }
 
         [Fact]
         public void FailedInputStaysWithErrorInItsOutput()
         {
-            string folder = Jalnevo.NewFolder();
-            string input = Path.Combine(folder, "in");
-            Directory.CreateDirectory(input);
-            Jalnevo.Input(input, "a.xml");
-            RunFolders(folder, "https://localhost:" + Jalnevo.FreePort() + "/", "a.xml");
+            string folder = RunFolders("https://localhost:" + Jalnevo.FreePort() + "/", "a.xml");
             Assert.Matches("<Zprava Id=\"1\">.+</Zprava>[^*]*<pkp>[^*]+</pkp>", Jalnevo.Read(Path.Combine(folder, "out"), "a.xml"));
-            Assert.True(File.Exists(Path.Combine(input, "a.xml")));
+            Assert.True(File.Exists(Path.Combine(folder, "in", "a.xml")));
         }
     }
 }
