@@ -32,9 +32,9 @@ internal static partial class ClientHelloExtensions
         ushort[] cipherSuites = global::System.Linq.Enumerable.ToArray<ushort>(global::System.Linq.Enumerable.Concat<ushort>(tls12CipherSuites, tls13ClientHello.CipherSuites));
         global::CertificateExtension[] array = global::System.Linq.Enumerable.ToArray<global::CertificateExtension>(global::ExtensionReader.ReadExtensions(tls12ClientHello));
         global::Segment<global::CertificateExtension> mergedExtensions = global::ClientHelloExtensions.MergeSupportedGroups((global::Segment<global::CertificateExtension>)array, tls13ClientHello.Extensions);
-        // Only the older extensions not marked IsTls13Specific are kept, placed ahead of the
-        // merged newer ones.
-        global::Segment<global::CertificateExtension> extensions = global::SegmentExtensions.Combine<global::CertificateExtension>(global::BufferSegments.FromArray<global::CertificateExtension>(global::System.Linq.Enumerable.ToArray<global::CertificateExtension>(global::System.Linq.Enumerable.Where<global::CertificateExtension>(array, (global::CertificateExtension extension) => !extension.IsTls13Specific))), mergedExtensions);
+        // Only the older extensions not marked IsTls13Specific, and of a type that the merged newer
+        // ones lack, are kept, placed ahead of the merged newer ones.
+        global::Segment<global::CertificateExtension> extensions = global::SegmentExtensions.Combine<global::CertificateExtension>(global::BufferSegments.FromArray<global::CertificateExtension>(global::System.Linq.Enumerable.ToArray<global::CertificateExtension>(global::System.Linq.Enumerable.Where<global::CertificateExtension>(array, (global::CertificateExtension extension) => !extension.IsTls13Specific && !global::System.Linq.Enumerable.Any<global::CertificateExtension>((global::System.Collections.Generic.IEnumerable<global::CertificateExtension>)mergedExtensions, (global::CertificateExtension merged) => merged.Type == extension.Type)))), mergedExtensions);
         global::ClientHello result = new global::ClientHello(global::ProtocolVersion.Tls12, random, sessionId, (global::Segment<ushort>)cipherSuites, tls13ClientHello.CompressionMethods, extensions, tls13ClientHello.ExtraData);
         return result;
     }

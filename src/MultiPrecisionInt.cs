@@ -212,7 +212,14 @@ internal struct MultiPrecisionInt {
 		return !(n1 == n2);
 	}
 	public override int GetHashCode() {
-		return words == null ? 0 : words.GetHashCode();
+		// Built from the values of the words, as Equals compares them; zero words add nothing.
+		int hash = 0;
+		if (words != null) {
+			foreach (ulong word in words) {
+				hash ^= word.GetHashCode();
+			}
+		}
+		return hash;
 	}
 
 	/// <summary>

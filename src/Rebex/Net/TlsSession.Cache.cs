@@ -128,10 +128,12 @@ namespace Rebex.Net
 				// list for elements to remove
 				ArrayList toremove = new ArrayList();
 
-				// Ids are collected first and removed after the loop, because changing the
-				// Hashtable while enumerating it throws.
-				foreach (TlsSession session in _cache.Values)
+				// Keys are collected first and removed after the loop, because changing the
+				// Hashtable while enumerating it throws. A reservation placeholder has a null Id,
+				// so entries are removed by their key.
+				foreach (DictionaryEntry entry in _cache)
 				{
+					TlsSession session = (TlsSession)entry.Value;
 					// remove obsolete sessions
 					TimeSpan remind;
 					bool unused = (session.UseCount == 0);
@@ -141,7 +143,7 @@ namespace Rebex.Net
 						remind = TimeSpan.FromMilliseconds(now - session.LastUsed);
 						if (remind.TotalMilliseconds > 300000)
 						{
-							toremove.Add(session.Id);
+							toremove.Add(entry.Key);
 						}
 						// Unused sessions never reach the age or ticket checks below.
 						continue;
@@ -152,7 +154,7 @@ namespace Rebex.Net
 						remind = TimeSpan.FromMilliseconds(now - session.LastUsed);
 						if (remind.TotalMilliseconds > 1800000)
 						{
-							toremove.Add(session.Id);
+							toremove.Add(entry.Key);
 							continue;
 						}
 					}
@@ -161,25 +163,22 @@ namespace Rebex.Net
 					remind = TimeSpan.FromMilliseconds(now - session.FirstUsed);
 					if (remind.TotalMilliseconds > 86400000)
 					{
-						toremove.Add(session.Id);
+						toremove.Add(entry.Key);
 						continue;
 					}
 
 					// remove sessions flagged by their session ticket
 					if (session.PskTickets.slqq<bool>(delegate(SessionTicket ticket) { return ticket.cmyn; }, delegate { return false; }))
 					{
-						toremove.Add(session.Id);
+						toremove.Add(entry.Key);
 						continue;
 					}
 				}
 
 				// cleanup the selected items from session cache
 				string[] items = (string[])toremove.ToArray(typeof(string));
-				// Reservation placeholders have a null Id; skipping them keeps Hashtable.Remove
-				// from throwing on a null key.
 				for (int n = 0; n < items.Length; n++)
-					if (items[n] != null)
-						_cache.Remove(items[n]);
+					_cache.Remove(items[n]);
 			}
 		}
 	}

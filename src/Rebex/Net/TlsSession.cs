@@ -39,8 +39,7 @@ namespace Rebex.Net
 		/// </summary>
 		internal TlsSession(string id, byte[] sessionId, byte[] masterSecret, CertificateMessage2 serverCertificate, CertificateMessage2 clientCertificate)
 		{
-			// This id must equal the key the session is cached under, because expiry removes
-			// entries by it.
+			// The key the session is cached under; a reservation placeholder has none.
 			_id = id;
 
 			int now = Environment.TickCount;
