@@ -472,8 +472,8 @@ namespace JALNEVO
         }
 
         /// <summary>
-        /// On a write failure the error is written to Výstup.xml instead; if that write also fails,
-        /// the recursion repeats, since the target never changes.
+        /// On a write failure the error is written to Výstup.xml instead; if Výstup.xml itself
+        /// can't be written, nothing more is tried.
         /// </summary>
         private static void Vystup(ref string Kam, ref string Retez)
         {
@@ -486,7 +486,8 @@ namespace JALNEVO
                 ProjectData.SetProjectError(ex);
                 JALNEVO.XmlErr = JALNEVO.XmlErr.Replace("*err*", ex.Message);
                 string Kam1 = "Výstup.xml";
-                JALNEVO.Vystup(ref Kam1, ref JALNEVO.XmlErr);
+                if (Operators.CompareString(Kam, Kam1, false) != 0)
+                    JALNEVO.Vystup(ref Kam1, ref JALNEVO.XmlErr);
                 ProjectData.ClearProjectError();
             }
         }
@@ -505,8 +506,8 @@ namespace JALNEVO
         /// <summary>
         /// Builds "dic_popl|id_provoz|id_pokl|porad_cis|dat_trzby|celk_trzba" from the first Data
         /// element's attributes, in that fixed order whatever their order in the file; a missing
-        /// attribute leaves an empty field, and any read error is swallowed, yielding a partial
-        /// string.
+        /// attribute leaves an empty field, while a missing Data element or a read error, such as
+        /// an unparsable dat_trzby, is thrown, so that no partial string is signed.
         /// </summary>
         private static string GetPKPPlain(string Zdroj)
         {
@@ -521,7 +522,8 @@ namespace JALNEVO
             xmlTextReader.XmlResolver = null;
             try
             {
-                xmlTextReader.ReadToFollowing("Data");
+                if (!xmlTextReader.ReadToFollowing("Data"))
+                    throw new XmlException("Ve vstupním souboru chybí element Data.");
                 xmlTextReader.MoveToFirstAttribute();
                 while (true)
                 {
@@ -595,8 +597,12 @@ namespace JALNEVO
             {
                 ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
+                throw;
             }
-            xmlTextReader.Close();
+            finally
+            {
+                xmlTextReader.Close();
+            }
             string lresult = str1 + "|" + str2 + "|" + str3 + "|" + str4 + "|" + str5 + "|" + str6;
             return lresult;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -17,6 +18,18 @@ namespace JALNEVO.Tests
             string info = File.ReadAllText(Path.Combine(folder, "Výstup.xml"));
             Assert.Contains("<Verze>JALNEVO 9.00 (c) 2016-", info);
             Assert.Contains("<PKPplain>", info);
+        }
+
+        [Fact]
+        public void UnwritableVystupEndsTheRun()
+        {
+            string folder = Jalnevo.NewFolder();
+            Directory.CreateDirectory(Path.Combine(folder, "Výstup.xml"));
+            using (Process process = Jalnevo.Start(folder))
+            {
+                Jalnevo.Finish(process);
+                Assert.Equal(0, process.ExitCode);
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -43,6 +44,19 @@ namespace JALNEVO.Tests
             Assert.Matches(Jalnevo.Fik, Jalnevo.Read(folder, "out.xml"));
             string normalised = new DateTime(2016, 9, 19, 19, 6, 37).ToString("yyyy-MM-ddTHH:mm:sszzz");
             Assert.Equal(normalised, Attribute(Jalnevo.Read(folder, "copy.xml"), "dat_trzby"));
+        }
+
+        [Fact]
+        public void PlainTextThatCantBeReadIsNotSent()
+        {
+            string folder = Jalnevo.NewFolder();
+            File.WriteAllLines(Path.Combine(folder, "noData.xml"), File.ReadAllLines(Jalnevo.Sample).Where(line => !line.Contains("<Data ")));
+            Jalnevo.Run(folder, "-", Jalnevo.Cert, Jalnevo.CertPassword, "noData.xml", "noData.out.xml", _eet.Url(), "noData.copy.xml");
+            Jalnevo.Run(folder, "-", Jalnevo.Cert, Jalnevo.CertPassword, Jalnevo.Input(folder, saleDate: "19.13.2016"), "badDate.out.xml", _eet.Url(), "badDate.copy.xml");
+            Assert.Contains("<Zprava Id=\"1\">Ve vstupnim souboru chybi element Data.</Zprava>", Jalnevo.Read(folder, "noData.out.xml"));
+            Assert.Contains("<Zprava Id=\"1\">Conversion from string \"19.13.2016\"", Jalnevo.Read(folder, "badDate.out.xml"));
+            Assert.False(File.Exists(Path.Combine(folder, "noData.copy.xml")));
+            Assert.False(File.Exists(Path.Combine(folder, "badDate.copy.xml")));
         }
 
         [Fact]
