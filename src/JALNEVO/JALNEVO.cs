@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -13,11 +12,10 @@ using Microsoft.VisualBasic.CompilerServices;
      
 namespace JALNEVO
 {
-    [StandardModule]
-    internal sealed class JALNEVO
+    internal static class JALNEVO
     {
-        public static object bVysl;
-        public static object bData;
+        public static byte[] bVysl;
+        public static byte[] bData;
         public static string _version;
         public static string _certb64;
         public static X509Certificate2 cert;
@@ -51,7 +49,7 @@ namespace JALNEVO
         public static bool _test;
         public static string XmlErr;
         public static string XmlErrConst;
-        public static object XmlInfo;
+        public static string XmlInfo;
         private static Rebex.Net.HttpRequestCreator creator;
 
         static JALNEVO()
@@ -79,8 +77,6 @@ namespace JALNEVO
         [STAThread]
         public static void Main(string[] args)
         {
-            int num;
-
             JALNEVO.creator = new Rebex.Net.HttpRequestCreator();
             JALNEVO.creator.Settings.SslAllowedVersions = Rebex.Net.TlsVersion.TLS12 | Rebex.Net.TlsVersion.TLS13;
             if (File.Exists("log.on"))
@@ -92,9 +88,7 @@ namespace JALNEVO
             if (args.Length < 6)
             {
                 string Kam = "Výstup.xml";
-                string Retez = Conversions.ToString(JALNEVO.XmlInfo);
-                JALNEVO.Vystup(ref Kam, ref Retez);
-                JALNEVO.XmlInfo = Retez;
+                JALNEVO.Vystup(ref Kam, ref JALNEVO.XmlInfo);
             }
             else
             {
@@ -133,10 +127,10 @@ namespace JALNEVO
                                     // text, so a malformed TIMEOUT value gives a zero timeout;
                                     // checked rounding throws if the value exceeds the int range.
                                     JALNEVO._TimeOut = checked((int)Math.Round(Conversion.Val(Strings.Right(str1, str1.Length - index - 1))));
-                                    JALNEVO.TestTisk(" Nastavení TimeOut na " + Strings.Right(str1, checked(str1.Length - index - 1)));
+                                    JALNEVO.TestTisk(" Nastavení TimeOut na " + Strings.Right(str1, str1.Length - index - 1));
                                     break;
                                 case "PROXYURL":
-                                    JALNEVO._ProxyStr = Strings.Right(str1, checked(str1.Length - index - 1));
+                                    JALNEVO._ProxyStr = Strings.Right(str1, str1.Length - index - 1);
                                     if (!string.IsNullOrEmpty(JALNEVO._ProxyStr))
                                     {
                                         JALNEVO.creator.Proxy.Host = JALNEVO._ProxyStr;
@@ -145,7 +139,7 @@ namespace JALNEVO
                                         // PROXYURL, and PROXYUSER and PROXYPWD likewise must come
                                         // before PROXYURL, because the proxy is configured at the
                                         // moment the PROXYURL line is read.
-                                        if (JALNEVO._DefCred == true)
+                                        if (JALNEVO._DefCred)
                                             JALNEVO.creator.Proxy.AuthenticationMethod = Rebex.Net.ProxyAuthentication.Ntlm;
                                         else
                                         {
@@ -153,43 +147,43 @@ namespace JALNEVO
                                             JALNEVO.creator.Proxy.UserName = JALNEVO._ProxyUser;
                                         }
                                     }
-                                    JALNEVO.TestTisk(" Nastavení proxy URI na " + Strings.Right(str1, checked(str1.Length - index - 1)));
+                                    JALNEVO.TestTisk(" Nastavení proxy URI na " + Strings.Right(str1, str1.Length - index - 1));
                                     break;
                                 case "CREDENTIALS":
                                     JALNEVO._DefCred = true;
                                     JALNEVO.TestTisk(" Nastavení Credentials na Default");
                                     break;
                                 case "PROXYUSER":
-                                    JALNEVO._ProxyUser = Strings.Right(str1, checked(str1.Length - index - 1));
-                                    JALNEVO.TestTisk(" Nastavení proxy uživatel na " + Strings.Right(str1, checked(str1.Length - index - 1)));
+                                    JALNEVO._ProxyUser = Strings.Right(str1, str1.Length - index - 1);
+                                    JALNEVO.TestTisk(" Nastavení proxy uživatel na " + Strings.Right(str1, str1.Length - index - 1));
                                     break;
                                 case "PROXYPWD":
-                                    JALNEVO._ProxyPwd = Strings.Right(str1, checked(str1.Length - index - 1));
+                                    JALNEVO._ProxyPwd = Strings.Right(str1, str1.Length - index - 1);
                                     JALNEVO.TestTisk(" Nastavení proxy heslo na ***");
                                     break;
                                 case "CERTPATH":
-                                    JALNEVO.CertCesta = Strings.Right(str1, checked(str1.Length - index - 1));
-                                    JALNEVO.TestTisk(" Nastavení cesty k certifikátu na " + Strings.Right(str1, checked(str1.Length - index - 1)));
+                                    JALNEVO.CertCesta = Strings.Right(str1, str1.Length - index - 1);
+                                    JALNEVO.TestTisk(" Nastavení cesty k certifikátu na " + Strings.Right(str1, str1.Length - index - 1));
                                     break;
                                 case "CERTPWD":
-                                    JALNEVO.CertHeslo = Strings.Right(str1, checked(str1.Length - index - 1));
+                                    JALNEVO.CertHeslo = Strings.Right(str1, str1.Length - index - 1);
                                     JALNEVO.TestTisk(" Nastavení hesla k certifikátu na ***");
                                     break;
                                 case "IN":
-                                    JALNEVO.XMLVstup = Strings.Right(str1, checked(str1.Length - index - 1));
-                                    JALNEVO.TestTisk(" Nastavení vstupního souboru/adresáře na " + Strings.Right(str1, checked(str1.Length - index - 1)));
+                                    JALNEVO.XMLVstup = Strings.Right(str1, str1.Length - index - 1);
+                                    JALNEVO.TestTisk(" Nastavení vstupního souboru/adresáře na " + Strings.Right(str1, str1.Length - index - 1));
                                     break;
                                 case "OUT":
-                                    JALNEVO.UloXml = Strings.Right(str1, checked(str1.Length - index - 1));
-                                    JALNEVO.TestTisk(" Nastavení výstupního souboru/adresáře na " + Strings.Right(str1, checked(str1.Length - index - 1)));
+                                    JALNEVO.UloXml = Strings.Right(str1, str1.Length - index - 1);
+                                    JALNEVO.TestTisk(" Nastavení výstupního souboru/adresáře na " + Strings.Right(str1, str1.Length - index - 1));
                                     break;
                                 case "COPY":
-                                    JALNEVO.UloZprava = Strings.Right(str1, checked(str1.Length - index - 1));
-                                    JALNEVO.TestTisk(" Nastavení souboru/adresáře pro kopii na " + Strings.Right(str1, checked(str1.Length - index - 1)));
+                                    JALNEVO.UloZprava = Strings.Right(str1, str1.Length - index - 1);
+                                    JALNEVO.TestTisk(" Nastavení souboru/adresáře pro kopii na " + Strings.Right(str1, str1.Length - index - 1));
                                     break;
                                 case "URL":
-                                    JALNEVO.lAdr = Strings.Right(str1, checked(str1.Length - index - 1));
-                                    JALNEVO.TestTisk(" Nastavení URI EET na " + Strings.Right(str1, checked(str1.Length - index - 1)));
+                                    JALNEVO.lAdr = Strings.Right(str1, str1.Length - index - 1);
+                                    JALNEVO.TestTisk(" Nastavení URI EET na " + Strings.Right(str1, str1.Length - index - 1));
                                     break;
                                 default:
                                     JALNEVO.TestTisk(" Neznámý parametr. ");
@@ -205,7 +199,7 @@ namespace JALNEVO
                 // In folder mode (auto.mat present) the paths must not name existing files; in
                 // single-file mode they must not name existing directories. A mismatch writes an
                 // error into Výstup.xml and stops.
-                if (JALNEVO.Automat & (File.Exists(JALNEVO.XMLVstup) || File.Exists(JALNEVO.UloXml) || !string.IsNullOrEmpty(JALNEVO.UloZprava) && File.Exists(JALNEVO.UloZprava)) || !JALNEVO.Automat & (Directory.Exists(JALNEVO.XMLVstup) || Directory.Exists(JALNEVO.UloXml) || !string.IsNullOrEmpty(JALNEVO.UloZprava) && Directory.Exists(JALNEVO.UloZprava)))
+                if (JALNEVO.Automat && (File.Exists(JALNEVO.XMLVstup) || File.Exists(JALNEVO.UloXml) || !string.IsNullOrEmpty(JALNEVO.UloZprava) && File.Exists(JALNEVO.UloZprava)) || !JALNEVO.Automat && (Directory.Exists(JALNEVO.XMLVstup) || Directory.Exists(JALNEVO.UloXml) || !string.IsNullOrEmpty(JALNEVO.UloZprava) && Directory.Exists(JALNEVO.UloZprava)))
                 {
                     JALNEVO.XmlErr = JALNEVO.XmlErrConst.Replace("*err*", "Chyba v parametrech soubor/cesta");
                     string Kam = "Výstup.xml";
@@ -228,7 +222,7 @@ namespace JALNEVO
                         // Directory paths get a trailing separator so that file names can be
                         // appended directly; the single-file variables are cleared and refilled
                         // per file inside the loop.
-                        JALNEVO.XMLVstupD = Conversions.ToString(Operators.AddObject((object)JALNEVO.XMLVstup, Interaction.IIf(!JALNEVO.XMLVstup.EndsWith(Path.DirectorySeparatorChar.ToString()), (object)Path.DirectorySeparatorChar.ToString(), (object)"")));
+                        JALNEVO.XMLVstupD = JALNEVO.XMLVstup + (JALNEVO.XMLVstup.EndsWith(Path.DirectorySeparatorChar.ToString()) ? "" : Path.DirectorySeparatorChar.ToString());
                         JALNEVO.XMLVstup = "";
                         if (!Directory.Exists(JALNEVO.UloXml))
                         {
@@ -236,7 +230,7 @@ namespace JALNEVO
                             Directory.CreateDirectory(JALNEVO.UloXml);
                             JALNEVO.TestTisk(" Vytvoření výstupního adresáře.");
                         }
-                        JALNEVO.UloXmlD = Conversions.ToString(Operators.AddObject((object)JALNEVO.UloXml, Interaction.IIf(!JALNEVO.UloXml.EndsWith(Path.DirectorySeparatorChar.ToString()), (object)Path.DirectorySeparatorChar.ToString(), (object)"")));
+                        JALNEVO.UloXmlD = JALNEVO.UloXml + (JALNEVO.UloXml.EndsWith(Path.DirectorySeparatorChar.ToString()) ? "" : Path.DirectorySeparatorChar.ToString());
                         JALNEVO.UloXml = "";
                         if (!string.IsNullOrEmpty(JALNEVO.UloZprava))
                         {
@@ -246,7 +240,7 @@ namespace JALNEVO
                                 Directory.CreateDirectory(JALNEVO.UloZprava);
                                 JALNEVO.TestTisk(" Vytvoření adresáře pro kopie zpráv.");
                             }
-                            JALNEVO.UloZpravaD = Conversions.ToString(Operators.AddObject((object)JALNEVO.UloZprava, Interaction.IIf(!JALNEVO.UloZprava.EndsWith(Path.DirectorySeparatorChar.ToString()), (object)Path.DirectorySeparatorChar.ToString(), (object)"")));
+                            JALNEVO.UloZpravaD = JALNEVO.UloZprava + (JALNEVO.UloZprava.EndsWith(Path.DirectorySeparatorChar.ToString()) ? "" : Path.DirectorySeparatorChar.ToString());
                             JALNEVO.UloZprava = "";
                         }
                     }
@@ -265,8 +259,7 @@ namespace JALNEVO
                         RSACryptoServiceProvider privateKey = (RSACryptoServiceProvider)JALNEVO.cert.PrivateKey;
                         JALNEVO.rsa256.ImportParameters(privateKey.ExportParameters(true));
                         JALNEVO.TestTisk(" Načtení CryptoServiceProvider.");
-                        Guid guid = Guid.NewGuid();
-                        JALNEVO._uuid = guid.ToString();
+                        JALNEVO._uuid = Guid.NewGuid().ToString();
 
                         if (JALNEVO.Automat)
                         {
@@ -276,21 +269,16 @@ namespace JALNEVO
                             // exists; deleting that file ends the loop after the current pass.
                             while (true)
                             {
-                                string[] files = Directory.GetFiles(JALNEVO.XMLVstupD);
-                                int index = 0;
-                                while (index < files.Length)
+                                foreach (string filePath in Directory.GetFiles(JALNEVO.XMLVstupD))
                                 {
-                                    string fName = files[index];
-
                                     // Each file starts from a fresh error template and a new
                                     // message UUID, so codes and UUID from the previous file are
                                     // never reused.
                                     JALNEVO.XmlErr = JALNEVO.XmlErrConst;
-                                    guid = Guid.NewGuid();
-                                    JALNEVO._uuid = guid.ToString();
+                                    JALNEVO._uuid = Guid.NewGuid().ToString();
 
-                                    JALNEVO.TestTisk(" Zpracování souboru " + fName);
-                                    fName = System.IO.Path.GetFileName(fName);
+                                    JALNEVO.TestTisk(" Zpracování souboru " + filePath);
+                                    string fName = Path.GetFileName(filePath);
                                     JALNEVO.UloXml = JALNEVO.UloXmlD + fName;
                                     JALNEVO.XMLVstup = JALNEVO.XMLVstupD + fName;
                                     if (!string.IsNullOrEmpty(JALNEVO.UloZpravaD))
@@ -309,13 +297,9 @@ namespace JALNEVO
                                     }
                                     catch (Exception ex)
                                     {
-                                        ProjectData.SetProjectError(ex);
-                                        string Retez = JALNEVO.XmlErr.Replace("*err*", JALNEVO.RemoveAsc(ex.Message.ToString().Replace("\r\n", "")));
+                                        string Retez = JALNEVO.XmlErr.Replace("*err*", JALNEVO.RemoveAsc(ex.Message.Replace("\r\n", "")));
                                         JALNEVO.Vystup(ref JALNEVO.UloXml, ref Retez);
-                                        ProjectData.ClearProjectError();
                                     }
-                                    num = checked(index + 1);
-                                    index = num;
                                 }
                                 if (File.Exists("auto.mat"))
                                     System.Threading.Thread.Sleep(250);
@@ -331,30 +315,25 @@ namespace JALNEVO
                     }
                     catch (WebException ex)
                     {
-                        ProjectData.SetProjectError((Exception)ex);
-                        WebException webException = ex;
-                        if (webException.Status == WebExceptionStatus.Timeout | webException.Status == WebExceptionStatus.RequestCanceled)
+                        if (ex.Status == WebExceptionStatus.Timeout || ex.Status == WebExceptionStatus.RequestCanceled)
                         {
                             JALNEVO.XmlErr = JALNEVO.XmlErr.Replace("*err*", "TimeOut");
                             JALNEVO.Vystup(ref JALNEVO.UloXml, ref JALNEVO.XmlErr);
                         }
                         else
                         {
-                            JALNEVO.XmlErr = JALNEVO.XmlErr.Replace("*err*", "Communication Error: " + JALNEVO.RemoveAsc(webException.Message.ToString().Replace("\r\n", "")));
+                            JALNEVO.XmlErr = JALNEVO.XmlErr.Replace("*err*", "Communication Error: " + JALNEVO.RemoveAsc(ex.Message.Replace("\r\n", "")));
                             JALNEVO.Vystup(ref JALNEVO.UloXml, ref JALNEVO.XmlErr);
                         }
-                        ProjectData.ClearProjectError();
                         return;
                     }
                     catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex);
-                        JALNEVO.XmlErr = JALNEVO.XmlErr.Replace("*err*", JALNEVO.RemoveAsc(ex.Message.ToString().Replace("\r\n", "")));
+                        JALNEVO.XmlErr = JALNEVO.XmlErr.Replace("*err*", JALNEVO.RemoveAsc(ex.Message.Replace("\r\n", "")));
                         // Falls back to Výstup.xml when no output path has been set yet, such as
                         // when the certificate fails to load in folder mode.
-                        string Kam = Conversions.ToString(Interaction.IIf(string.IsNullOrEmpty(JALNEVO.UloXml), (object)("Výstup.xml"), (object)JALNEVO.UloXml));
+                        string Kam = string.IsNullOrEmpty(JALNEVO.UloXml) ? "Výstup.xml" : JALNEVO.UloXml;
                         JALNEVO.Vystup(ref Kam, ref JALNEVO.XmlErr);
-                        ProjectData.ClearProjectError();
                         return;
                     }
                 }
@@ -365,47 +344,26 @@ namespace JALNEVO
         {
             JALNEVO.TestTisk(" Načtení vstupního souboru.");
             JALNEVO.LineIn = File.ReadAllText(JALNEVO.XMLVstup);
-            DateTime now = DateAndTime.Now;
-            JALNEVO._Now = now.ToString("yyyy-MM-ddTHH:mm:sszzz");
+            JALNEVO._Now = DateAndTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz");
             // "-" in place of the plain text means it is read from the Data element's attributes
             // in the input file.
-            if (Operators.CompareString(JALNEVO.lData, "-", false) == 0)
+            if (JALNEVO.lData == "-")
             {
                 JALNEVO.lData = JALNEVO.GetPKPPlain(JALNEVO.XMLVstup);
                 JALNEVO.TestTisk(" Zpracování PKPPlain.");
             }
             JALNEVO.bData = Encoding.UTF8.GetBytes(JALNEVO.lData);
-            RSACryptoServiceProvider lObject1 = JALNEVO.rsa256;
-            string lMemberName = "SignData";
-            object[] Args = new object[2] { JALNEVO.bData, "SHA256" };
-            bool[] CopyBack = new bool[2] { true, false };
             // Signs the UTF-8 bytes of the pipe-joined plain text with RSA and SHA-256; the Base64
             // of the signature becomes the PKP.
-            object lateGet1 = NewLateBinding.LateGet((object)lObject1, (Type)null, lMemberName, Args, (string[])null, (Type[])null, CopyBack);
-            if (CopyBack[0])
-                JALNEVO.bData = RuntimeHelpers.GetObjectValue(Args[0]);
-            JALNEVO.bVysl = RuntimeHelpers.GetObjectValue(lateGet1);
-            JALNEVO._pkp = Convert.ToBase64String((byte[])JALNEVO.bVysl);
+            JALNEVO.bVysl = JALNEVO.rsa256.SignData(JALNEVO.bData, "SHA256");
+            JALNEVO._pkp = Convert.ToBase64String(JALNEVO.bVysl);
             JALNEVO.TestTisk(" Výpočet PKP.");
-            SHA1CryptoServiceProvider lObject2 = JALNEVO.sha1Obj;
-            lMemberName = "ComputeHash";
             // The BKP is the SHA-1 of the raw PKP signature bytes, not of its Base64 text, so it
             // must be computed after the signature and from bVysl.
-            Args = new object[1] { JALNEVO.bVysl };
-            CopyBack = new bool[1] { true };
-            object lateGet2 = NewLateBinding.LateGet((object)lObject2, (Type)null, lMemberName, Args, (string[])null, (Type[])null, CopyBack);
-            if (CopyBack[0])
-                JALNEVO.bVysl = RuntimeHelpers.GetObjectValue(Args[0]);
-            byte[] numArray = (byte[])lateGet2;
+            byte[] numArray = JALNEVO.sha1Obj.ComputeHash(JALNEVO.bVysl);
             string str1 = "";
-            byte[] numArray2 = numArray;
-            int index = 0;
-            while (index < numArray2.Length)
-            {
-                byte num = numArray2[index];
+            foreach (byte num in numArray)
                 str1 += num.ToString("x2");
-                checked { ++index; }
-            }
             // The SHA-1 digest is 20 bytes, i.e. 40 hex characters, split into five groups of 8
             // joined by dashes; the Substring calls assume exactly 40 characters.
             JALNEVO._bkp = Strings.Left(str1, 8) + "-" + str1.Substring(8, 8) + "-" + str1.Substring(16, 8) + "-" + str1.Substring(24, 8) + "-" + str1.Substring(32, 8);
@@ -426,7 +384,7 @@ namespace JALNEVO
             // invalidate the signature.
             JALNEVO.LineOut = XmlSigner.SignXml(JALNEVO.LineIn, JALNEVO.cert);
             JALNEVO.TestTisk(" Vytvoření podpisu zprávy.");
-            if (Operators.CompareString(JALNEVO.UloZprava, "", false) != 0)
+            if (JALNEVO.UloZprava != "")
             {
                 JALNEVO.Vystup(ref JALNEVO.UloZprava, ref JALNEVO.LineOut);
                 JALNEVO.TestTisk(" Uložení odesílané zprávy.");
@@ -436,8 +394,7 @@ namespace JALNEVO
             JALNEVO.request.Timeout = JALNEVO._TimeOut;
             JALNEVO.request.ContentType = "application/x-www-form-urlencoded";
             byte[] bytes = Encoding.UTF8.GetBytes(JALNEVO.LineOut);
-            JALNEVO.request.ContentType = "application/x-www-form-urlencoded";
-            JALNEVO.request.ContentLength = (long)bytes.Length;
+            JALNEVO.request.ContentLength = bytes.Length;
             Stream requestStream = JALNEVO.request.GetRequestStream();
             requestStream.Write(bytes, 0, bytes.Length);
             requestStream.Close();
@@ -459,16 +416,12 @@ namespace JALNEVO
         private static string RemoveAsc(string lStr)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            string str = lStr.Normalize(NormalizationForm.FormD);
-            int num = checked(str.Length - 1);
-            for (int index = 0; index <= num; index = checked(index + 1))
+            foreach (char ch in lStr.Normalize(NormalizationForm.FormD))
             {
-                char ch = str[index];
                 if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(ch) != System.Globalization.UnicodeCategory.NonSpacingMark)
                     stringBuilder.Append(ch);
             }
-            string lresult = stringBuilder.ToString();
-            return lresult;
+            return stringBuilder.ToString();
         }
 
         /// <summary>
@@ -483,12 +436,10 @@ namespace JALNEVO
             }
             catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex);
                 JALNEVO.XmlErr = JALNEVO.XmlErr.Replace("*err*", ex.Message);
                 string Kam1 = "Výstup.xml";
-                if (Operators.CompareString(Kam, Kam1, false) != 0)
+                if (Kam != Kam1)
                     JALNEVO.Vystup(ref Kam1, ref JALNEVO.XmlErr);
-                ProjectData.ClearProjectError();
             }
         }
 
@@ -496,11 +447,11 @@ namespace JALNEVO
         /// Writes to Test.txt only when Test.on existed at start, in Windows-1250 encoding with a
         /// timestamp prefix.
         /// </summary>
-        private static void TestTisk(object ltext)
+        private static void TestTisk(string ltext)
         {
-            if (JALNEVO._test == false)
+            if (!JALNEVO._test)
                 return;
-            File.AppendAllText("Test.txt", Conversions.ToString(Operators.AddObject(Operators.AddObject((object)DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff"), ltext), (object)"\r\n")), Encoding.GetEncoding(1250));
+            File.AppendAllText("Test.txt", DateAndTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff") + ltext + "\r\n", Encoding.GetEncoding(1250));
         }
 
         /// <summary>
@@ -528,31 +479,31 @@ namespace JALNEVO
                 while (true)
                 {
                     string str7 = xmlTextReader.Name;
-                    if (Operators.CompareString(str7, "dic_popl", false) == 0)
+                    if (str7 == "dic_popl")
                     {
                         str1 = xmlTextReader.Value;
                         ++num1;
                         JALNEVO.TestTisk(" PKPPlain - dic_popl.");
                     }
-                    else if (Operators.CompareString(str7, "id_provoz", false) == 0)
+                    else if (str7 == "id_provoz")
                     {
                         str2 = xmlTextReader.Value;
                         ++num1;
                         JALNEVO.TestTisk(" PKPPlain - id_provoz.");
                     }
-                    else if (Operators.CompareString(str7, "id_pokl", false) == 0)
+                    else if (str7 == "id_pokl")
                     {
                         str3 = xmlTextReader.Value;
                         ++num1;
                         JALNEVO.TestTisk(" PKPPlain - id_pokl.");
                     }
-                    else if (Operators.CompareString(str7, "porad_cis", false) == 0)
+                    else if (str7 == "porad_cis")
                     {
                         str4 = xmlTextReader.Value;
                         ++num1;
                         JALNEVO.TestTisk(" PKPPlain - porad_cis.");
                     }
-                    else if (Operators.CompareString(str7, "dat_trzby", false) == 0)
+                    else if (str7 == "dat_trzby")
                     {
                         str5 = xmlTextReader.Value;
                         // An empty sale date takes the current time, matching the value that
@@ -571,7 +522,7 @@ namespace JALNEVO
                                 DateTime dateTime = Conversions.ToDate(str5);
                                 string str8 = str5;
                                 str5 = dateTime.ToString("yyyy-MM-ddTHH:mm:sszzz");
-                                if (Operators.CompareString(str8, str5, false) != 0)
+                                if (str8 != str5)
                                 {
                                     JALNEVO.LineIn = JALNEVO.LineIn.Replace("dat_trzby=\"" + str8 + "\"", "dat_trzby=\"" + str5 + "\"");
                                     JALNEVO.TestTisk(" PKPPlain - dat_trzby.");
@@ -581,7 +532,7 @@ namespace JALNEVO
                         ++num1;
                         JALNEVO.TestTisk(" PKPPlain - dat_trzby.");
                     }
-                    else if (Operators.CompareString(str7, "celk_trzba", false) == 0)
+                    else if (str7 == "celk_trzba")
                     {
                         str6 = xmlTextReader.Value;
                         ++num1;
@@ -593,18 +544,11 @@ namespace JALNEVO
                         break;
                 }
             }
-            catch (Exception ex)
-            {
-                ProjectData.SetProjectError(ex);
-                ProjectData.ClearProjectError();
-                throw;
-            }
             finally
             {
                 xmlTextReader.Close();
             }
-            string lresult = str1 + "|" + str2 + "|" + str3 + "|" + str4 + "|" + str5 + "|" + str6;
-            return lresult;
+            return str1 + "|" + str2 + "|" + str3 + "|" + str4 + "|" + str5 + "|" + str6;
         }
 
         private static void LogXP(string message)
@@ -612,7 +556,7 @@ namespace JALNEVO
             Rebex.ILogWriter logWriter = JALNEVO.creator.LogWriter;
             if (logWriter == null)
                 return;
-            logWriter.Write(Rebex.LogLevel.Debug, (Type)null, 0, "EET", message);
+            logWriter.Write(Rebex.LogLevel.Debug, null, 0, "EET", message);
         }
     }
 }
