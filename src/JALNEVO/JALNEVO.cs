@@ -109,28 +109,28 @@ namespace JALNEVO
                 {
                     JALNEVO.TestTisk(" Načteni Config.txt");
                     StreamReader streamReader = new StreamReader("Config.txt", Encoding.Default);
-                    string str1 = streamReader.ReadLine();
-                    while (str1 != null)
+                    string line = streamReader.ReadLine();
+                    while (line != null)
                     {
-                        int index = str1.IndexOf("=");
-                        string upperLine = str1.ToUpper();
+                        int index = line.IndexOf("=");
+                        string upperLine = line.ToUpper();
                         // Password lines are written to the test log with the value masked as ***,
                         // keeping only the key and the equals sign.
-                        JALNEVO.TestTisk(" Config.txt: " + (index > 0 && (upperLine.StartsWith("PROXYPWD") || upperLine.StartsWith("CERTPWD")) ? Strings.Left(str1, index + 1) + "***" : str1));
+                        JALNEVO.TestTisk(" Config.txt: " + (index > 0 && (upperLine.StartsWith("PROXYPWD") || upperLine.StartsWith("CERTPWD")) ? Strings.Left(line, index + 1) + "***" : line));
                         if (index > 0)
                         {
-                            string lStr = Strings.Left(str1, index).ToUpper();
-                            switch (lStr)
+                            string key = Strings.Left(line, index).ToUpper();
+                            switch (key)
                             {
                                 case "TIMEOUT":
                                     // Conversion.Val parses the leading number and yields 0 for
                                     // text, so a malformed TIMEOUT value gives a zero timeout;
                                     // checked rounding throws if the value exceeds the int range.
-                                    JALNEVO._TimeOut = checked((int)Math.Round(Conversion.Val(Strings.Right(str1, str1.Length - index - 1))));
-                                    JALNEVO.TestTisk(" Nastavení TimeOut na " + Strings.Right(str1, str1.Length - index - 1));
+                                    JALNEVO._TimeOut = checked((int)Math.Round(Conversion.Val(Strings.Right(line, line.Length - index - 1))));
+                                    JALNEVO.TestTisk(" Nastavení TimeOut na " + Strings.Right(line, line.Length - index - 1));
                                     break;
                                 case "PROXYURL":
-                                    JALNEVO._ProxyStr = Strings.Right(str1, str1.Length - index - 1);
+                                    JALNEVO._ProxyStr = Strings.Right(line, line.Length - index - 1);
                                     if (!string.IsNullOrEmpty(JALNEVO._ProxyStr))
                                     {
                                         JALNEVO.creator.Proxy.Host = JALNEVO._ProxyStr;
@@ -147,43 +147,43 @@ namespace JALNEVO
                                             JALNEVO.creator.Proxy.UserName = JALNEVO._ProxyUser;
                                         }
                                     }
-                                    JALNEVO.TestTisk(" Nastavení proxy URI na " + Strings.Right(str1, str1.Length - index - 1));
+                                    JALNEVO.TestTisk(" Nastavení proxy URI na " + Strings.Right(line, line.Length - index - 1));
                                     break;
                                 case "CREDENTIALS":
                                     JALNEVO._DefCred = true;
                                     JALNEVO.TestTisk(" Nastavení Credentials na Default");
                                     break;
                                 case "PROXYUSER":
-                                    JALNEVO._ProxyUser = Strings.Right(str1, str1.Length - index - 1);
-                                    JALNEVO.TestTisk(" Nastavení proxy uživatel na " + Strings.Right(str1, str1.Length - index - 1));
+                                    JALNEVO._ProxyUser = Strings.Right(line, line.Length - index - 1);
+                                    JALNEVO.TestTisk(" Nastavení proxy uživatel na " + Strings.Right(line, line.Length - index - 1));
                                     break;
                                 case "PROXYPWD":
-                                    JALNEVO._ProxyPwd = Strings.Right(str1, str1.Length - index - 1);
+                                    JALNEVO._ProxyPwd = Strings.Right(line, line.Length - index - 1);
                                     JALNEVO.TestTisk(" Nastavení proxy heslo na ***");
                                     break;
                                 case "CERTPATH":
-                                    JALNEVO.CertCesta = Strings.Right(str1, str1.Length - index - 1);
-                                    JALNEVO.TestTisk(" Nastavení cesty k certifikátu na " + Strings.Right(str1, str1.Length - index - 1));
+                                    JALNEVO.CertCesta = Strings.Right(line, line.Length - index - 1);
+                                    JALNEVO.TestTisk(" Nastavení cesty k certifikátu na " + Strings.Right(line, line.Length - index - 1));
                                     break;
                                 case "CERTPWD":
-                                    JALNEVO.CertHeslo = Strings.Right(str1, str1.Length - index - 1);
+                                    JALNEVO.CertHeslo = Strings.Right(line, line.Length - index - 1);
                                     JALNEVO.TestTisk(" Nastavení hesla k certifikátu na ***");
                                     break;
                                 case "IN":
-                                    JALNEVO.XMLVstup = Strings.Right(str1, str1.Length - index - 1);
-                                    JALNEVO.TestTisk(" Nastavení vstupního souboru/adresáře na " + Strings.Right(str1, str1.Length - index - 1));
+                                    JALNEVO.XMLVstup = Strings.Right(line, line.Length - index - 1);
+                                    JALNEVO.TestTisk(" Nastavení vstupního souboru/adresáře na " + Strings.Right(line, line.Length - index - 1));
                                     break;
                                 case "OUT":
-                                    JALNEVO.UloXml = Strings.Right(str1, str1.Length - index - 1);
-                                    JALNEVO.TestTisk(" Nastavení výstupního souboru/adresáře na " + Strings.Right(str1, str1.Length - index - 1));
+                                    JALNEVO.UloXml = Strings.Right(line, line.Length - index - 1);
+                                    JALNEVO.TestTisk(" Nastavení výstupního souboru/adresáře na " + Strings.Right(line, line.Length - index - 1));
                                     break;
                                 case "COPY":
-                                    JALNEVO.UloZprava = Strings.Right(str1, str1.Length - index - 1);
-                                    JALNEVO.TestTisk(" Nastavení souboru/adresáře pro kopii na " + Strings.Right(str1, str1.Length - index - 1));
+                                    JALNEVO.UloZprava = Strings.Right(line, line.Length - index - 1);
+                                    JALNEVO.TestTisk(" Nastavení souboru/adresáře pro kopii na " + Strings.Right(line, line.Length - index - 1));
                                     break;
                                 case "URL":
-                                    JALNEVO.lAdr = Strings.Right(str1, str1.Length - index - 1);
-                                    JALNEVO.TestTisk(" Nastavení URI EET na " + Strings.Right(str1, str1.Length - index - 1));
+                                    JALNEVO.lAdr = Strings.Right(line, line.Length - index - 1);
+                                    JALNEVO.TestTisk(" Nastavení URI EET na " + Strings.Right(line, line.Length - index - 1));
                                     break;
                                 default:
                                     JALNEVO.TestTisk(" Neznámý parametr. ");
@@ -192,7 +192,7 @@ namespace JALNEVO
                         }
                         else
                             JALNEVO.TestTisk(" Neznámý parametr. ");
-                        str1 = streamReader.ReadLine();
+                        line = streamReader.ReadLine();
                     }
                     streamReader.Close();
                 }
@@ -360,13 +360,13 @@ namespace JALNEVO
             JALNEVO.TestTisk(" Výpočet PKP.");
             // The BKP is the SHA-1 of the raw PKP signature bytes, not of its Base64 text, so it
             // must be computed after the signature and from bVysl.
-            byte[] numArray = JALNEVO.sha1Obj.ComputeHash(JALNEVO.bVysl);
-            string str1 = "";
-            foreach (byte num in numArray)
-                str1 += num.ToString("x2");
+            byte[] hash = JALNEVO.sha1Obj.ComputeHash(JALNEVO.bVysl);
+            string hex = "";
+            foreach (byte b in hash)
+                hex += b.ToString("x2");
             // The SHA-1 digest is 20 bytes, i.e. 40 hex characters, split into five groups of 8
             // joined by dashes; the Substring calls assume exactly 40 characters.
-            JALNEVO._bkp = Strings.Left(str1, 8) + "-" + str1.Substring(8, 8) + "-" + str1.Substring(16, 8) + "-" + str1.Substring(24, 8) + "-" + str1.Substring(32, 8);
+            JALNEVO._bkp = Strings.Left(hex, 8) + "-" + hex.Substring(8, 8) + "-" + hex.Substring(16, 8) + "-" + hex.Substring(24, 8) + "-" + hex.Substring(32, 8);
             JALNEVO.TestTisk(" Výpočet BKP.");
             // Only attributes left empty in the input are filled; ones that already have values
             // keep them.
@@ -401,12 +401,12 @@ namespace JALNEVO
             JALNEVO.TestTisk(" Odesláno.");
             WebResponse response = JALNEVO.request.GetResponse();
             Stream responseStream = response.GetResponseStream();
-            StreamReader streamReader1 = new StreamReader(responseStream);
-            string str2 = streamReader1.ReadToEnd();
+            StreamReader responseReader = new StreamReader(responseStream);
+            string responseText = responseReader.ReadToEnd();
             response.Close();
             JALNEVO.TestTisk(" Odpověď.");
             JALNEVO.TestTisk(" Uložení odpovědi.");
-            JALNEVO.Vystup(ref JALNEVO.UloXml, ref str2);
+            JALNEVO.Vystup(ref JALNEVO.UloXml, ref responseText);
         }
 
         /// <summary>
@@ -462,13 +462,13 @@ namespace JALNEVO
         /// </summary>
         private static string GetPKPPlain(string Zdroj)
         {
-            string str1 = "";
-            string str2 = "";
-            string str3 = "";
-            string str4 = "";
-            string str5 = "";
-            string str6 = "";
-            int num1 = 0;
+            string dicPopl = "";
+            string idProvoz = "";
+            string idPokl = "";
+            string poradCis = "";
+            string datTrzby = "";
+            string celkTrzba = "";
+            int found = 0;
             XmlTextReader xmlTextReader = new XmlTextReader(Zdroj);
             xmlTextReader.XmlResolver = null;
             try
@@ -478,69 +478,69 @@ namespace JALNEVO
                 xmlTextReader.MoveToFirstAttribute();
                 while (true)
                 {
-                    string str7 = xmlTextReader.Name;
-                    if (str7 == "dic_popl")
+                    string name = xmlTextReader.Name;
+                    if (name == "dic_popl")
                     {
-                        str1 = xmlTextReader.Value;
-                        ++num1;
+                        dicPopl = xmlTextReader.Value;
+                        ++found;
                         JALNEVO.TestTisk(" PKPPlain - dic_popl.");
                     }
-                    else if (str7 == "id_provoz")
+                    else if (name == "id_provoz")
                     {
-                        str2 = xmlTextReader.Value;
-                        ++num1;
+                        idProvoz = xmlTextReader.Value;
+                        ++found;
                         JALNEVO.TestTisk(" PKPPlain - id_provoz.");
                     }
-                    else if (str7 == "id_pokl")
+                    else if (name == "id_pokl")
                     {
-                        str3 = xmlTextReader.Value;
-                        ++num1;
+                        idPokl = xmlTextReader.Value;
+                        ++found;
                         JALNEVO.TestTisk(" PKPPlain - id_pokl.");
                     }
-                    else if (str7 == "porad_cis")
+                    else if (name == "porad_cis")
                     {
-                        str4 = xmlTextReader.Value;
-                        ++num1;
+                        poradCis = xmlTextReader.Value;
+                        ++found;
                         JALNEVO.TestTisk(" PKPPlain - porad_cis.");
                     }
-                    else if (str7 == "dat_trzby")
+                    else if (name == "dat_trzby")
                     {
-                        str5 = xmlTextReader.Value;
+                        datTrzby = xmlTextReader.Value;
                         // An empty sale date takes the current time, matching the value that
                         // ZpracujEET later writes into the empty attribute.
-                        if (string.IsNullOrEmpty(str5))
+                        if (string.IsNullOrEmpty(datTrzby))
                         {
-                            str5 = JALNEVO._Now;
+                            datTrzby = JALNEVO._Now;
                         }
                         else
                         {
                             // Values shorter than 20 characters are taken as lacking a zone
                             // offset; they are reformatted with the local offset and the attribute
                             // in LineIn is rewritten so the message and the signed text agree.
-                            if (str5.Length < 20)
+                            if (datTrzby.Length < 20)
                             {
-                                DateTime dateTime = Conversions.ToDate(str5);
-                                string str8 = str5;
-                                str5 = dateTime.ToString("yyyy-MM-ddTHH:mm:sszzz");
-                                if (str8 != str5)
+                                DateTime dateTime = Conversions.ToDate(datTrzby);
+                                string original = datTrzby;
+                                datTrzby = dateTime.ToString("yyyy-MM-ddTHH:mm:sszzz");
+                                if (original != datTrzby)
                                 {
-                                    JALNEVO.LineIn = JALNEVO.LineIn.Replace("dat_trzby=\"" + str8 + "\"", "dat_trzby=\"" + str5 + "\"");
+                                    JALNEVO.LineIn = JALNEVO.LineIn.Replace("dat_trzby=\"" + original + "\"", "dat_trzby=\"" + datTrzby + "\"");
                                     JALNEVO.TestTisk(" PKPPlain - dat_trzby.");
                                 }
                             }
                         }
-                        ++num1;
+                        ++found;
                         JALNEVO.TestTisk(" PKPPlain - dat_trzby.");
                     }
-                    else if (str7 == "celk_trzba")
+                    else if (name == "celk_trzba")
                     {
-                        str6 = xmlTextReader.Value;
-                        ++num1;
+                        celkTrzba = xmlTextReader.Value;
+                        ++found;
                         JALNEVO.TestTisk(" PKPPlain - celk_trzba.");
                     }
                     // Stops after the last attribute or once six known attributes have been
                     // counted; a repeated name also adds to the count.
-                    if (!xmlTextReader.MoveToNextAttribute() || num1 >= 6)
+                    if (!xmlTextReader.MoveToNextAttribute() || found >= 6)
                         break;
                 }
             }
@@ -548,7 +548,7 @@ namespace JALNEVO
             {
                 xmlTextReader.Close();
             }
-            return str1 + "|" + str2 + "|" + str3 + "|" + str4 + "|" + str5 + "|" + str6;
+            return dicPopl + "|" + idProvoz + "|" + idPokl + "|" + poradCis + "|" + datTrzby + "|" + celkTrzba;
         }
 
         private static void LogXP(string message)
