@@ -278,9 +278,9 @@ internal abstract class GcmTransformBase : IGcmTransform {
   protected virtual void Initialize() {
     if (hash == null) {
       // The hash key depends on both key and nonce, so every new nonce gives a new hash key.
-      byte[] J0 = ChaCha20Transform.GeneratePolyKey(key, nonce);
+      byte[] polyKey = ChaCha20Transform.GeneratePolyKey(key, nonce);
 
-      hash = new KeyedBlockHash(J0);
+      hash = new KeyedBlockHash(polyKey);
       hash.Initialize();
 
       // Null auth data is hashed as nothing and counted as length 0 in the final length block.

@@ -25,9 +25,9 @@ internal class KeyedBlockHash : System.Security.Cryptography.KeyedHashAlgorithm,
             throw new System.ArgumentException("Key must have " + KeyLength + " bytes", "key");
         }
         // Key bytes 0-15 form keyR and bytes 16-31 form keyS.
-        keyR = MultiPrecisionInt.kfsw(HashSizeBits, new Segment<byte>(key, 0, 16));
-        BigNumberMath.qeme(keyR, ClampMask);
-        keyS = MultiPrecisionInt.kfsw(HashSizeBits, new Segment<byte>(key, 16, 16));
+        keyR = MultiPrecisionInt.CreateFromBytes(HashSizeBits, new Segment<byte>(key, 0, 16));
+        BigNumberMath.And(keyR, ClampMask);
+        keyS = MultiPrecisionInt.CreateFromBytes(HashSizeBits, new Segment<byte>(key, 16, 16));
         Reset();
         HashSizeValue = HashSizeBits;
     }
@@ -56,12 +56,12 @@ internal class KeyedBlockHash : System.Security.Cryptography.KeyedHashAlgorithm,
     {
         get
         {
-            return 16;
+            return BlockLength;
         }
     }
     public byte[] GetHash()
     {
-        byte[] hash = new byte[16];
+        byte[] hash = new byte[TagLength];
         CopyHashTo(hash, 0);
         return hash;
     }
@@ -78,13 +78,13 @@ internal class KeyedBlockHash : System.Security.Cryptography.KeyedHashAlgorithm,
     }
     public void Reset()
     {
-        accumulator = MultiPrecisionInt.kfsp(384);
+        accumulator = MultiPrecisionInt.Create(384);
         finalized = false;
     }
     public void CopyHashTo(byte[] output, int offset)
     {
         FinishHash();
-        accumulator.kftb(output, offset, 16);
+        accumulator.CopyBytesTo(output, offset, TagLength);
     }
     protected override void HashCore(byte[] array, int offset, int count)
     {
@@ -120,17 +120,17 @@ internal class KeyedBlockHash : System.Security.Cryptography.KeyedHashAlgorithm,
         {
             return;
         }
-        BigNumberMath.qemc(accumulator, keyS);
+        BigNumberMath.Add(accumulator, keyS);
         finalized = true;
     }
     private void ProcessBlock(byte[] data, int offset, int count)
     {
         // count is 1 to 16. Only the final block of a call can be shorter than 16.
-        MultiPrecisionInt block = MultiPrecisionInt.kfsw(192, new Segment<byte>(data, offset, count));
-        block.kftg(count * 8);
-        BigNumberMath.qemc(accumulator, block);
-        accumulator = BigNumberMath.qemj(accumulator, keyR, accumulator.vllb);
-        accumulator = BigNumberMath.qemi(accumulator, Prime, accumulator.vllb);
+        MultiPrecisionInt block = MultiPrecisionInt.CreateFromBytes(192, new Segment<byte>(data, offset, count));
+        block.SetBit(count * 8);
+        BigNumberMath.Add(accumulator, block);
+        accumulator = BigNumberMath.Multiply(accumulator, keyR, accumulator.BitLength);
+        accumulator = BigNumberMath.Modulo(accumulator, Prime, accumulator.BitLength);
     }
     static KeyedBlockHash()
     {

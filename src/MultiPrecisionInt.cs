@@ -73,7 +73,7 @@ internal struct MultiPrecisionInt {
 		MultiPrecisionInt result = MultiPrecisionInt.Create(bitCount);
 		for (int i = 0; i < result.WordCount; i += 1) {
 			filler(buffer);
-			result.words[i] = ByteWriter2.uwvv(buffer, 0);
+			result.words[i] = ByteWriter2.ReadUInt64(buffer, 0);
 		}
 		return result;
 	}
@@ -137,17 +137,17 @@ internal struct MultiPrecisionInt {
 	/// <param name="bytes">Bytes from which a value should be created</param>
 	public static MultiPrecisionInt CreateFromBytes(int bitCount, Segment<byte> bytes) {
 		MultiPrecisionInt result = MultiPrecisionInt.Create(bitCount);
-		// ntif / 8 whole words are read, then ntif % 8 leftover bytes go into one more word; for
-		// ntif 20 that is words 0 and 1 plus four bytes in word 2. They must fit in bitCount bits.
-		int wordIndex = bytes.ntif / MultiPrecisionInt.BytesPerWord;
+		// Count / 8 whole words are read, then Count % 8 leftover bytes go into one more word; for
+		// Count 20 that is words 0 and 1 plus four bytes in word 2. They must fit in bitCount bits.
+		int wordIndex = bytes.Count / MultiPrecisionInt.BytesPerWord;
 
 		for (int i = 0; i < wordIndex; i += 1) {
-			result.words[i] = ByteWriter2.uwvv(bytes.lijk, bytes.lijl + i * MultiPrecisionInt.BytesPerWord);
+			result.words[i] = ByteWriter2.ReadUInt64(bytes.Array, bytes.Offset + i * MultiPrecisionInt.BytesPerWord);
 		}
 
-		int remainingBytes = bytes.ntif % MultiPrecisionInt.BytesPerWord;
+		int remainingBytes = bytes.Count % MultiPrecisionInt.BytesPerWord;
 		if (remainingBytes > 0) {
-			result.words[wordIndex] = ByteWriter2.uwvw(bytes.lijk, bytes.lijl + wordIndex * MultiPrecisionInt.BytesPerWord, remainingBytes);
+			result.words[wordIndex] = ByteWriter2.ReadUInt64(bytes.Array, bytes.Offset + wordIndex * MultiPrecisionInt.BytesPerWord, remainingBytes);
 		}
 
 		return result;
@@ -248,7 +248,7 @@ internal struct MultiPrecisionInt {
 	}
 
 	public void CopyBytesTo(byte[] buffer, int offset, int byteCount) {
-		ArgumentChecks.oxpp(buffer, "buf", offset, "offset", byteCount, "numBytes");
+		ArgumentChecks.CheckBuffer(buffer, "buf", offset, "offset", byteCount, "numBytes");
 		if (byteCount % MultiPrecisionInt.BytesPerWord > 0) {
 			throw new ArgumentException("numBytes must be divisible by 64");
 		}
@@ -257,7 +257,7 @@ internal struct MultiPrecisionInt {
 		// byteCount must not exceed WordCount * 8.
 		for (int i = 0; i < byteCount / MultiPrecisionInt.BytesPerWord; i += 1) {
 			ulong word = words[i];
-			ByteWriter2.uwww(buffer, offset + i * MultiPrecisionInt.BytesPerWord, word);
+			ByteWriter2.WriteUInt64(buffer, offset + i * MultiPrecisionInt.BytesPerWord, word);
 		}
 	}
 
@@ -304,7 +304,7 @@ internal struct MultiPrecisionInt {
 	/// Compares two numbers
 	/// </summary>
 	public int CompareWords(MultiPrecisionInt other) {
-		return WordCopier.sscz(this.words, other.words);
+		return WordCopier.Compare(this.words, other.words);
 	}
 
 	/// <summary>

@@ -7,12 +7,12 @@ internal class RsaKeyConverter : KeyConverterBase
     public Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo ToPrivateKeyInfo(ByteWriter reader, string comment)
     {
         System.Security.Cryptography.RSAParameters parameters = default(System.Security.Cryptography.RSAParameters);
-        parameters.Modulus = reader.hjxb();
-        parameters.Exponent = reader.hjxb();
-        parameters.D = reader.hjxb();
-        parameters.InverseQ = reader.hjxb();
-        parameters.P = reader.hjxb();
-        parameters.Q = reader.hjxb();
+        parameters.Modulus = reader.ReadBytes();
+        parameters.Exponent = reader.ReadBytes();
+        parameters.D = reader.ReadBytes();
+        parameters.InverseQ = reader.ReadBytes();
+        parameters.P = reader.ReadBytes();
+        parameters.Q = reader.ReadBytes();
         return new Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo(parameters);
     }
     /// <summary>
@@ -23,12 +23,12 @@ internal class RsaKeyConverter : KeyConverterBase
     {
         System.Security.Cryptography.RSAParameters parameters = privateKey.GetRSAParameters();
         ByteWriter writer = new ByteWriter();
-        writer.hjwe(parameters.Modulus);
-        writer.hjwe(parameters.Exponent);
-        writer.hjwe(parameters.D);
-        writer.hjwe(parameters.InverseQ);
-        writer.hjwe(parameters.P);
-        writer.hjwe(parameters.Q);
-        return new KeyBytesPair(privateKey.GetPublicKey().ToBytes(), writer.hjvd());
+        writer.WriteBytes(parameters.Modulus);
+        writer.WriteBytes(parameters.Exponent);
+        writer.WriteBytes(parameters.D);
+        writer.WriteBytes(parameters.InverseQ);
+        writer.WriteBytes(parameters.P);
+        writer.WriteBytes(parameters.Q);
+        return new KeyBytesPair(privateKey.GetPublicKey().ToBytes(), writer.ToArray());
     }
 }

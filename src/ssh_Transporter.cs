@@ -70,7 +70,7 @@ internal abstract class MacPacketTransform : PacketTransform
 	protected byte[] ComputeMac(byte[] packet, int offset, int length)
 	{
 		sequenceNumber++;
-		ByteWriter2.uwwt(sequenceBytes, 0, sequenceNumber);
+		ByteWriter2.WriteInt32BigEndian(sequenceBytes, 0, sequenceNumber);
 
 		hashTransform.Reset();
 		hashTransform.Process(sequenceBytes, 0, 4);
@@ -219,9 +219,9 @@ internal class CipherPacketTransform : CompressingTransform
 		{
 			throw new SshException(DisconnectReason.InternalAssertFailed, string.Format("Attempt to send a packet that is too long - {0} bytes.", total));
 		}
-		ByteWriter2.uwwt(buffer, 0, total);
+		ByteWriter2.WriteInt32BigEndian(buffer, 0, total);
 		buffer[4] = (byte)count;
-		RandomPadding.qdse(buffer, payloadLength + 5, count);
+		RandomPadding.Fill(buffer, payloadLength + 5, count);
 		return length;
 	}
 
@@ -331,8 +331,8 @@ internal class EncryptAndAuthenticateTransform : CompressingTransform
 		}
 
 		IncrementSequence();
-		ByteWriter2.uwwv(nonce, 4, SequenceNumber);
-		ByteWriter2.uwwt(buffer, 0, packetLength + count + 1);
+		ByteWriter2.WriteInt64BigEndian(nonce, 4, SequenceNumber);
+		ByteWriter2.WriteInt32BigEndian(buffer, 0, packetLength + count + 1);
 
 		// The length field is encrypted on its own with headerKey, so the receiver can decrypt it
 		// before the rest of the packet arrives.
@@ -342,7 +342,7 @@ internal class EncryptAndAuthenticateTransform : CompressingTransform
 		}
 
 		buffer[4] = (byte)count;
-		RandomPadding.qdse(buffer, packetLength + 5, count);
+		RandomPadding.Fill(buffer, packetLength + 5, count);
 		packetLength += count + 1;
 
 		// The payload starts at block counter 1, leaving block 0 for the MAC key derivation below.
@@ -405,9 +405,9 @@ internal class EncryptThenMacTransform : CompressingTransform
 		{
 			throw new SshException(DisconnectReason.InternalAssertFailed, string.Format("Attempt to send a packet that is too long - {0} bytes.", total));
 		}
-		ByteWriter2.uwwt(buffer, 0, total);
+		ByteWriter2.WriteInt32BigEndian(buffer, 0, total);
 		buffer[4] = (byte)count;
-		RandomPadding.qdse(buffer, payloadLength + 5, count);
+		RandomPadding.Fill(buffer, payloadLength + 5, count);
 		return length;
 	}
 
@@ -432,7 +432,7 @@ internal class GcmPacketTransform : CompressingTransform
 		var count = AddPadding(buffer, packetLength);
 		// The counter is written before it is incremented, so the first packet uses the starting
 		// value.
-		ByteWriter2.uwwv(nonce, 4, invocationCounter);
+		ByteWriter2.WriteInt64BigEndian(nonce, 4, invocationCounter);
 		invocationCounter++;
 		encryptor.SetIV(nonce);
 		// The plaintext length is authenticated but not encrypted.
@@ -459,9 +459,9 @@ internal class GcmPacketTransform : CompressingTransform
 		{
 			throw new SshException(DisconnectReason.InternalAssertFailed, string.Format("Attempt to send a packet that is too long - {0} bytes.", total));
 		}
-		ByteWriter2.uwwt(buffer, 0, total);
+		ByteWriter2.WriteInt32BigEndian(buffer, 0, total);
 		buffer[4] = (byte)count;
-		RandomPadding.qdse(buffer, payloadLength + 5, count);
+		RandomPadding.Fill(buffer, payloadLength + 5, count);
 		return length;
 	}
 

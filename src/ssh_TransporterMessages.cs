@@ -35,10 +35,10 @@ internal class DisconnectMessage : SshMessage
 	public override void WriteTo(MessageWriter writer)
 	{
 		// 1 is the disconnect message number; ignore uses 2, debug 4, service accept 6.
-		SshMessage.wqnl(writer, 1);
-		SshMessage.wqnn(writer, reasonCode);
-		SshMessage.wqnt(writer, description);
-		SshMessage.wqnt(writer, language);
+		SshMessage.WriteByte(writer, 1);
+		SshMessage.WriteUInt32(writer, reasonCode);
+		SshMessage.WriteString(writer, description);
+		SshMessage.WriteString(writer, language);
 	}
 
 	public DisconnectMessage(UInt32 reasonCode, string description)
@@ -55,18 +55,18 @@ internal class DisconnectMessage : SshMessage
 		var reader = new MessageReader(data, offset, length, encoding);
 
 		// retrieve message type
-		var messageId = reader.cxtu();
+		var messageId = reader.ReadByte();
 		// Each reader checks the message number first, and any other number is treated as a
 		// protocol error.
 		if (messageId != 1)
 		{
-			throw new SshException(DisconnectReason.ProtocolError, MessageFormatter.qsoq("Unexpected packet {0}.", new object[] { messageId }));
+			throw new SshException(DisconnectReason.ProtocolError, MessageFormatter.Format("Unexpected packet {0}.", new object[] { messageId }));
 		}
 
 		// retrieve data from packet
-		reasonCode = reader.cxtx();
-		description = reader.cxud();
-		language = reader.cxud();
+		reasonCode = reader.ReadUInt32();
+		description = reader.ReadString();
+		language = reader.ReadString();
 	}
 }
 
@@ -76,16 +76,16 @@ internal class IgnoreMessage : SshMessage
 
 	public override void WriteTo(MessageWriter writer)
 	{
-		SshMessage.wqnl(writer, 2);
+		SshMessage.WriteByte(writer, 2);
 		if (data != null)
 		{
-			SshMessage.wqnq(writer, data, false);
+			SshMessage.WriteBytes(writer, data, false);
 		}
 		else
 		{
 			// Null data is written as a bare zero length, the same on the wire as an empty byte
 			// string.
-			SshMessage.wqnn(writer, 0u);
+			SshMessage.WriteUInt32(writer, 0u);
 		}
 	}
 
@@ -99,14 +99,14 @@ internal class IgnoreMessage : SshMessage
 		var reader = new MessageReader(data, offset, length, encoding);
 
 		// retrieve message type
-		var messageId = reader.cxtu();
+		var messageId = reader.ReadByte();
 		if (messageId != 2)
 		{
-			throw new SshException(DisconnectReason.ProtocolError, MessageFormatter.qsoq("Unexpected packet {0}.", new object[] { messageId }));
+			throw new SshException(DisconnectReason.ProtocolError, MessageFormatter.Format("Unexpected packet {0}.", new object[] { messageId }));
 		}
 
 		// retrieve data from packet
-		this.data = reader.cxuc();
+		this.data = reader.ReadBytes();
 	}
 
 	/// <summary>
@@ -134,16 +134,16 @@ internal class DebugMessage : SshMessage
 		var reader = new MessageReader(data, offset, length, encoding);
 
 		// retrieve message type
-		var messageId = reader.cxtu();
+		var messageId = reader.ReadByte();
 		if (messageId != 4)
 		{
-			throw new SshException(DisconnectReason.ProtocolError, MessageFormatter.qsoq("Unexpected packet {0}.", new object[] { messageId }));
+			throw new SshException(DisconnectReason.ProtocolError, MessageFormatter.Format("Unexpected packet {0}.", new object[] { messageId }));
 		}
 
 		// retrieve data from packet
-		alwaysDisplay = reader.cxtv();
-		message = reader.cxud();
-		language = reader.cxud();
+		alwaysDisplay = reader.ReadBoolean();
+		message = reader.ReadString();
+		language = reader.ReadString();
 	}
 }
 
@@ -153,8 +153,8 @@ internal class ServiceAcceptMessage : SshMessage
 
 	public override void WriteTo(MessageWriter writer)
 	{
-		SshMessage.wqnl(writer, 6);
-		SshMessage.wqnt(writer, serviceName);
+		SshMessage.WriteByte(writer, 6);
+		SshMessage.WriteString(writer, serviceName);
 	}
 
 	public ServiceAcceptMessage(string service)
@@ -167,13 +167,13 @@ internal class ServiceAcceptMessage : SshMessage
 		var reader = new MessageReader(data, offset, length, encoding);
 
 		// retrieve message type
-		var messageId = reader.cxtu();
+		var messageId = reader.ReadByte();
 		if (messageId != 6)
 		{
-			throw new SshException(DisconnectReason.ProtocolError, MessageFormatter.qsoq("Unexpected packet {0}.", new object[] { messageId }));
+			throw new SshException(DisconnectReason.ProtocolError, MessageFormatter.Format("Unexpected packet {0}.", new object[] { messageId }));
 		}
 
 		// retrieve data from packet
-		serviceName = reader.cxud();
+		serviceName = reader.ReadString();
 	}
 }

@@ -168,7 +168,7 @@ namespace Rebex.Net
 					}
 
 					// remove sessions flagged by their session ticket
-					if (session.PskTickets.slqq<bool>(delegate(SessionTicket ticket) { return ticket.cmyn; }, delegate { return false; }))
+					if (session.PskTickets.Match<bool>(delegate(SessionTicket ticket) { return ticket.cmyn; }, delegate { return false; }))
 					{
 						toremove.Add(entry.Key);
 						continue;

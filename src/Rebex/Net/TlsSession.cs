@@ -53,7 +53,7 @@ namespace Rebex.Net
 
 			_useCount = 0;
 
-			_pskSessionTicket = Optional<SessionTicket>.chbn;
+			_pskSessionTicket = Optional<SessionTicket>.None;
 		}
 
 		private readonly Optional<SessionTicket> _pskSessionTicket;
@@ -65,7 +65,7 @@ namespace Rebex.Net
 
 		internal bool HasPskTickets
 		{
-			get { return PskTickets.lfwc; }
+			get { return PskTickets.HasValue; }
 		}
 
 		private string _id;
