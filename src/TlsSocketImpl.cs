@@ -388,7 +388,7 @@ internal class TlsSocketImpl : ISocketBase, IDisposable
 		this.socket.Connect(serverName, serverPort);
 	}
 
-	public object GetSocketOption(object fdx)
+	public object GetSocketOption(object option)
 	{
 		return null;
 	}
