@@ -120,17 +120,18 @@ namespace JALNEVO
                         if (index > 0)
                         {
                             string key = Strings.Left(line, index).ToUpper();
+                            string value = Strings.Right(line, line.Length - index - 1);
                             switch (key)
                             {
                                 case "TIMEOUT":
                                     // Conversion.Val parses the leading number and yields 0 for
                                     // text, so a malformed TIMEOUT value gives a zero timeout;
                                     // checked rounding throws if the value exceeds the int range.
-                                    JALNEVO._TimeOut = checked((int)Math.Round(Conversion.Val(Strings.Right(line, line.Length - index - 1))));
-                                    JALNEVO.TestTisk(" Nastavení TimeOut na " + Strings.Right(line, line.Length - index - 1));
+                                    JALNEVO._TimeOut = checked((int)Math.Round(Conversion.Val(value)));
+                                    JALNEVO.TestTisk(" Nastavení TimeOut na " + value);
                                     break;
                                 case "PROXYURL":
-                                    JALNEVO._ProxyStr = Strings.Right(line, line.Length - index - 1);
+                                    JALNEVO._ProxyStr = value;
                                     if (!string.IsNullOrEmpty(JALNEVO._ProxyStr))
                                     {
                                         JALNEVO.creator.Proxy.Host = JALNEVO._ProxyStr;
@@ -147,43 +148,43 @@ namespace JALNEVO
                                             JALNEVO.creator.Proxy.UserName = JALNEVO._ProxyUser;
                                         }
                                     }
-                                    JALNEVO.TestTisk(" Nastavení proxy URI na " + Strings.Right(line, line.Length - index - 1));
+                                    JALNEVO.TestTisk(" Nastavení proxy URI na " + value);
                                     break;
                                 case "CREDENTIALS":
                                     JALNEVO._DefCred = true;
                                     JALNEVO.TestTisk(" Nastavení Credentials na Default");
                                     break;
                                 case "PROXYUSER":
-                                    JALNEVO._ProxyUser = Strings.Right(line, line.Length - index - 1);
-                                    JALNEVO.TestTisk(" Nastavení proxy uživatel na " + Strings.Right(line, line.Length - index - 1));
+                                    JALNEVO._ProxyUser = value;
+                                    JALNEVO.TestTisk(" Nastavení proxy uživatel na " + value);
                                     break;
                                 case "PROXYPWD":
-                                    JALNEVO._ProxyPwd = Strings.Right(line, line.Length - index - 1);
+                                    JALNEVO._ProxyPwd = value;
                                     JALNEVO.TestTisk(" Nastavení proxy heslo na ***");
                                     break;
                                 case "CERTPATH":
-                                    JALNEVO.CertCesta = Strings.Right(line, line.Length - index - 1);
-                                    JALNEVO.TestTisk(" Nastavení cesty k certifikátu na " + Strings.Right(line, line.Length - index - 1));
+                                    JALNEVO.CertCesta = value;
+                                    JALNEVO.TestTisk(" Nastavení cesty k certifikátu na " + value);
                                     break;
                                 case "CERTPWD":
-                                    JALNEVO.CertHeslo = Strings.Right(line, line.Length - index - 1);
+                                    JALNEVO.CertHeslo = value;
                                     JALNEVO.TestTisk(" Nastavení hesla k certifikátu na ***");
                                     break;
                                 case "IN":
-                                    JALNEVO.XMLVstup = Strings.Right(line, line.Length - index - 1);
-                                    JALNEVO.TestTisk(" Nastavení vstupního souboru/adresáře na " + Strings.Right(line, line.Length - index - 1));
+                                    JALNEVO.XMLVstup = value;
+                                    JALNEVO.TestTisk(" Nastavení vstupního souboru/adresáře na " + value);
                                     break;
                                 case "OUT":
-                                    JALNEVO.UloXml = Strings.Right(line, line.Length - index - 1);
-                                    JALNEVO.TestTisk(" Nastavení výstupního souboru/adresáře na " + Strings.Right(line, line.Length - index - 1));
+                                    JALNEVO.UloXml = value;
+                                    JALNEVO.TestTisk(" Nastavení výstupního souboru/adresáře na " + value);
                                     break;
                                 case "COPY":
-                                    JALNEVO.UloZprava = Strings.Right(line, line.Length - index - 1);
-                                    JALNEVO.TestTisk(" Nastavení souboru/adresáře pro kopii na " + Strings.Right(line, line.Length - index - 1));
+                                    JALNEVO.UloZprava = value;
+                                    JALNEVO.TestTisk(" Nastavení souboru/adresáře pro kopii na " + value);
                                     break;
                                 case "URL":
-                                    JALNEVO.lAdr = Strings.Right(line, line.Length - index - 1);
-                                    JALNEVO.TestTisk(" Nastavení URI EET na " + Strings.Right(line, line.Length - index - 1));
+                                    JALNEVO.lAdr = value;
+                                    JALNEVO.TestTisk(" Nastavení URI EET na " + value);
                                     break;
                                 default:
                                     JALNEVO.TestTisk(" Neznámý parametr. ");
